@@ -1,6 +1,7 @@
 using System.IO;
 using Newtonsoft.Json;
-using VRC.Utilities.Packages;
+using VRC.PackageManagement.Core;
+using VRC.PackageManagement.Core.Types.Packages;
 
 namespace VRC.PackageManagement
 {

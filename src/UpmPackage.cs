@@ -6,24 +6,6 @@ using VRC.Utilities.Packages;
 
 namespace VRC.PackageManagement
 {
-    /// <summary>
-    /// Fields are named in lower case so they map straight onto the JSON keys.
-    /// </summary>
-    public class Author
-    {
-        public string name;	
-        public string email;
-        public string url;
-    } 
-    
-    public class ScopedRegistry
-    {
-        public string name;
-        public string url;
-        public string[] scopes;
-    }
-    
-  
     public class UPMPackage : IVRCPackage
     {
         /// <summary>

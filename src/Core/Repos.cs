@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SemanticVersioning;
 using Version = SemanticVersioning.Version;
-using VRC.PackageManagement.Core.Exceptions;
 using VRC.PackageManagement.Core.Types.Deserializer;
 using VRC.PackageManagement.Core.Types.Packages;
 using VRC.PackageManagement.Core.Types.Providers;
@@ -244,17 +243,18 @@ namespace VRC.PackageManagement.Core
             }
 
             Settings settings = Settings.Load();
-            // Duplicates are found by localPath, not by id.
-            if (settings.userRepos.Any(info => info.localPath == path))
-            {
-                VRCLibLogger.LogWarning($"You already have a repo at {path}");
-                return false;
-            }
 
             VPMPackageProvider provider = VPMPackageProvider.Create(path);
             if (provider == null)
             {
                 VRCLibLogger.LogWarning($"Could not load repo from {path}");
+                return false;
+            }
+
+            // Duplicates are found by localPath, the cached copy of the file, not by id.
+            if (settings.userRepos.Any(info => info.localPath == provider.LocalPath))
+            {
+                VRCLibLogger.LogWarning($"You already have a repo at {path}");
                 return false;
             }
 

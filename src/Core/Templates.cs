@@ -26,7 +26,7 @@ namespace VRC.PackageManagement.Core
                 try
                 {
                     // If this doesnt fail it also creates any necesssary directories
-                    Utilities.DirectoryCopy(Constants.TemplatesUserPathOld, Constants.TemplatesUserPath);
+                    Utilities.DirectoryCopy(Constants.TemplatesUserPathOld, Constants.TemplatesUserPath, true);
                     // The marker is written only after the copy succeeds, so a failed copy is
                     // retried on the next call. A present marker skips the copy for good.
                     File.WriteAllText(MigrationDone_Path, "Your templates have been moved to " + Constants.TemplatesUserPath);
@@ -107,7 +107,7 @@ namespace VRC.PackageManagement.Core
                 // Assure Directory exists so we dont threw DirectoryNotFound Exception
                 Directory.CreateDirectory(targetDir);
 
-                var excludedPaths = new List<string>() { @"\package.json", @"\README.md" };
+                var excludedPaths = new List<string>() { @"\package.json".FixFolderSlashes(), @"\README.md".FixFolderSlashes() };
                 // The template's own package.json and README.md are excluded, so the new project
                 // does not take over the template's manifest or readme.
                 await Task.Run(() => Utilities.DirectoryCopy(templatePath, targetDir, true, excludedPaths, false, default, false, templatePath));

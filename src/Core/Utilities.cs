@@ -99,7 +99,7 @@ namespace VRC.PackageManagement.Core
         /// Dot-named folders such as .git are skipped unless copyDotDirs is set.
         /// </summary>
         public static void DirectoryCopy(
-            string sourceDirName,
+            this string sourceDirName,
             string destDirName,
             bool copySubDirs,
             List<string> excludedPaths = null,
@@ -378,7 +378,7 @@ namespace VRC.PackageManagement.Core
         /// Except also drops duplicates within itemsToAdd, so adding [a, a, b] to [b] appends only
         /// a.
         /// </summary>
-        public static void AddDistinct<T>(List<T> target, IEnumerable<T> itemsToAdd)
+        public static void AddDistinct<T>(this List<T> target, IEnumerable<T> itemsToAdd)
         {
             target.AddRange(itemsToAdd.Except(target));
         }

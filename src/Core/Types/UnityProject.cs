@@ -17,6 +17,7 @@ using SemanticVersioning;
 using VRC.PackageManagement.Core.Types.Packages;
 using VRC.PackageManagement.Core.Types.Providers;
 using Version = SemanticVersioning.Version;
+using Range = SemanticVersioning.Range;
 
 namespace VRC.PackageManagement.Core.Types
 {
@@ -24,7 +25,7 @@ namespace VRC.PackageManagement.Core.Types
     {
         private UnityProjectVPMProvider _vpmProvider;
         private UnityProjectPackageProvider _provider;
-        private UnityProjectPackageLockProvider _lockProvider;
+        private Providers.UnityProjectPackageLockProvider _lockProvider;
 
         private string _path;
 
@@ -650,9 +651,8 @@ namespace VRC.PackageManagement.Core.Types
                         {
                             VRCLibLogger.LogVerbose($"Will also remove meta {metaPath}");
                             // The meta path is stored relative to the project by cutting the
-                            // "<Path>\\" prefix. This prefix matches only with backslash
-                            // separators.
-                            filesToRemove.Add(metaPath.Replace(Path + "\\", ""));
+                            // "<Path>" prefix and its separator.
+                            filesToRemove.Add(metaPath.Replace(Path + System.IO.Path.DirectorySeparatorChar, ""));
                         }
 
                     }
@@ -691,7 +691,7 @@ namespace VRC.PackageManagement.Core.Types
                         if (File.Exists(metaPath))
                         {
                             VRCLibLogger.LogVerbose($"Will also remove meta {metaPath}");
-                            filesToRemove.Add(metaPath.Replace(Path + "\\", ""));
+                            filesToRemove.Add(metaPath.Replace(Path + System.IO.Path.DirectorySeparatorChar, ""));
                         }
                     }
                 }
@@ -1153,7 +1153,7 @@ namespace VRC.PackageManagement.Core.Types
         private void RefreshProviders()
         {
             _provider = new UnityProjectPackageProvider(_path);
-            _lockProvider = new UnityProjectPackageLockProvider(_path);
+            _lockProvider = new Providers.UnityProjectPackageLockProvider(_path);
             _vpmProvider = new UnityProjectVPMProvider(_path);
         }
 
@@ -1292,9 +1292,9 @@ namespace VRC.PackageManagement.Core.Types
             var conflicts = new List<PackageConflict>();
             if (Repos.GetAllDependencies(package,
                 out var dependencies,
-                packageProviders: providers,
-                currentProjectPackageVersions: installedVersions,
-                unityVersionToUse: projectUnityVersion))
+                providers: providers,
+                installedVersions: installedVersions,
+                projectMajorVersion: projectUnityVersion))
             {
                 foreach (var dependency in dependencies)
                 {
@@ -1547,9 +1547,9 @@ namespace VRC.PackageManagement.Core.Types
             VRCLibLogger.LogVerbose($"Loading package dependencies for {package.Id} for Unity project version {unityVersionToUse}");
             if (Repos.GetAllDependencies(package,
                 out var dependencies,
-                packageProviders: providers,
-                currentProjectPackageVersions: installedVersions,
-                unityVersionToUse: unityVersionToUse))
+                providers: providers,
+                installedVersions: installedVersions,
+                projectMajorVersion: unityVersionToUse))
             {
                 var vpmManifest = VPMProjectManifest.Load(Path);
                 List<IVRCPackage> extractedPackages = new List<IVRCPackage>();
@@ -1846,7 +1846,7 @@ namespace VRC.PackageManagement.Core.Types
             TryGetMajorProjectVersion(out var unityVersionToUse);
             // This first looks for a version that fits the project's Unity major. Failing that, it
             // falls back to the newest version with no Unity filter.
-            var match = Repos.GetPackageWithVersionMatch(name, "x.x.x", providerList, unityVersionToUse: unityVersionToUse);
+            var match = Repos.GetPackageWithVersionMatch(name, "x.x.x", providerList, projectMajorVersion: unityVersionToUse);
             if (match == null)
             {
                 return Repos.GetPackageWithVersionMatch(name, "x.x.x", providerList);

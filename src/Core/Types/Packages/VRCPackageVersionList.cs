@@ -5,6 +5,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using SemanticVersioning;
+using VPMVersion = SemanticVersioning;
 
 namespace VRC.PackageManagement.Core.Types.Packages {
     /// <summary>

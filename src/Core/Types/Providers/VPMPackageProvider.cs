@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -172,6 +173,27 @@ namespace VRC.PackageManagement.Core.Types.Providers
             {
                 return null;
             }
+
+            return provider;
+        }
+
+        /// <summary>
+        /// Reads a listing file from disk into a cached copy whose name comes from the listing's
+        /// full path, so the same file always lands in the same cache file. The listing file itself
+        /// is only read.
+        /// </summary>
+        public static VPMPackageProvider Create(string path)
+        {
+            string json = File.ReadAllText(path);
+            if (GetRepoList(json) == null)
+            {
+                return null;
+            }
+
+            string cacheName = Utilities.GetHashForBytes(Encoding.UTF8.GetBytes(Path.GetFullPath(path)));
+            VPMPackageProvider provider = new VPMPackageProvider(Path.Combine(Constants.ReposProvidersCacheDir, $"{cacheName}.json"));
+            provider.LoadPackagesFromJson(json);
+            provider.Save();
 
             return provider;
         }
