@@ -21,8 +21,9 @@ namespace VRC.PackageManagement.Core.Tests
         [ModuleInitializer]
         internal static void Initialize()
         {
-            Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            // GetFolderPath gives an empty path for a folder that doesn't exist yet.
+            Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Root, "home")).FullName);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
             WriteCachedFeed("official.json", "vrc-official.json");
             WriteCachedFeed("curated.json", "vrc-curated.json");

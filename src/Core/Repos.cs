@@ -202,7 +202,7 @@ namespace VRC.PackageManagement.Core
             Settings settings = Settings.Load();
             // A url can match either a saved url or an id, because ids fall back to the url when a
             // feed has none.
-            return settings.userRepos.Any(s => s.url.Equals(url.ToString()) || (!string.IsNullOrWhiteSpace(s.id) && s.id.Equals(url.ToString())));
+            return settings.userRepos.Any(s => url.ToString().Equals(s.url) || (!string.IsNullOrWhiteSpace(s.id) && s.id.Equals(url.ToString())));
         }
         
         public static bool AddRepo(Uri url, Dictionary<string, string> headers = null)
