@@ -1583,6 +1583,7 @@ namespace VRC.PackageManagement.Core.Types
                         VRCLibLogger.LogVerbose("Found non-matching version of package in project, moving to temp folder to avoid issues with locked files and allow rollbacks");
                         packageRollBackPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"{dependency.Key} - {Guid.NewGuid()}");
                         RemoveVPMPackage(dependency.Key, true, packageRollBackPath);
+                        VPMProvider.Refresh();
 
                         installedVersions = GetInstalledVersions();
                     }
@@ -1636,13 +1637,8 @@ namespace VRC.PackageManagement.Core.Types
                         if (resultInfo == null)
                         {
                             VRCLibLogger.LogError($"Couldn't find package {dependency.Key} {dependency.Value}");
-                            if (!string.IsNullOrWhiteSpace(packageRollBackPath))
-                            {
-                                VRCLibLogger.LogVerbose("Rolling back package to restore its state");
-                                RollBackPackage(packageRollBackPath, GetFolderForVPMPackage(dependency.Key));
-                            }
-
-                            return false;
+                            // The rollback below restores the package's folder and its manifest entries.
+                            throw new Exception("Could not get package archive");
                         }
 
                         // When a rollback copy exists, the package folder is not deleted before
