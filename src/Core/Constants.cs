@@ -21,6 +21,6 @@ namespace VRC.PackageManagement.Core
         /// Where user templates were kept before they moved to the data folder.
         /// </summary>
         public static readonly string TemplatesUserPathOld = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), VCC.PRODUCT_NAME, "Templates");
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), VCC.PRODUCT_NAME, "Templates");
     }
 }
