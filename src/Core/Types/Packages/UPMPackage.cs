@@ -62,6 +62,12 @@ namespace VRC.PackageManagement.Core.Types.Packages {
             public Dictionary<string, string> dependencies;
 
             /// <summary>
+            /// Used when the fields are read from a package.json.
+            /// </summary>
+            public UPMPackageSource() {
+            }
+
+            /// <summary>
             /// Copies the common fields from any package. The dependencies dictionary reference is
             /// stored as returned and is not duplicated here.
             /// </summary>
