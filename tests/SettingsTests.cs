@@ -21,7 +21,7 @@ namespace VRC.PackageManagement.Core.Tests
             settings.Save();
             try
             {
-                Assert.StartsWith(TestSetup.Root, Settings.SettingsPath);
+                Assert.True(File.Exists(Path.Combine(TestSetup.Root, "data", "WeldaRiaCreatorCompanion", "settings.json")));
                 var loaded = Settings.Load();
                 var repo = Assert.Single(loaded.userRepos);
                 Assert.Equal(("com.example.feed", "http://127.0.0.1:1/index.json", "/cache/feed.json", "value"), (repo.id, repo.url, repo.localPath, repo.headers["X-Key"]));

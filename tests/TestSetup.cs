@@ -24,7 +24,16 @@ namespace VRC.PackageManagement.Core.Tests
             // GetFolderPath gives an empty path for a folder that doesn't exist yet.
             Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Root, "home")).FullName);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
+            AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+            {
+                try
+                {
+                    Directory.Delete(Root, true);
+                }
+                catch (Exception)
+                {
+                }
+            };
             WriteCachedFeed("official.json", "vrc-official.json");
             WriteCachedFeed("curated.json", "vrc-curated.json");
         }

@@ -10,7 +10,7 @@ namespace VRC.PackageManagement.Core
     /// </summary>
     public class RepoCache
     {
-        public static readonly string CachePath = Path.Combine(VCC.DataPath, "RepoCache.json");
+        private static readonly string CachePath = Path.Combine(VCC.DataPath, "RepoCache.json");
 
         public Dictionary<string, Dictionary<string, string>> packages = new Dictionary<string, Dictionary<string, string>>();
 

@@ -12,7 +12,7 @@ namespace VRC.PackageManagement.Core
     /// </summary>
     public class Settings
     {
-        public static readonly string SettingsPath = Path.Combine(VCC.DataPath, "settings.json");
+        private static readonly string SettingsPath = Path.Combine(VCC.DataPath, "settings.json");
 
         public static JsonSerializerSettings JsonReadOptions = new JsonSerializerSettings
         {
