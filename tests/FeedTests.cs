@@ -78,6 +78,11 @@ namespace VRC.PackageManagement.Core.Tests
                 Assert.True(Repos.GetRepo("com.example.feed").HasPackage("com.example.tool"));
                 Assert.Contains(Repos.User, p => p.HasPackage("com.example.tool"));
                 Assert.False(Repos.AddRepo(url));
+                Assert.False(Repos.AddRepo(new Uri(server.Url + "missing.json")));
+                Assert.Single(Repos.GetAllRepoInfo());
+
+                server.Dispose();
+                Assert.Contains(Repos.User, p => p.HasPackage("com.example.tool"));
 
                 Assert.True(Repos.RemoveRepo("com.example.feed"));
                 Assert.False(File.Exists(info.localPath));

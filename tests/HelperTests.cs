@@ -215,6 +215,8 @@ namespace VRC.PackageManagement.Core.Tests
             Assert.True(Repos.GetAllDependencies(vpm.GetPackage("com.example.app"), out var dependencies, providers: providers));
             Assert.Equal(new Dictionary<string, string> { { "com.example.app", "1.0.0" }, { "com.weldaria.base", "3.0.0" }, { "com.weldaria.udonsharp", "1.0.0" } }, dependencies);
             Assert.False(Repos.GetAllDependencies(vpm.GetPackage("com.example.app"), out _, providers: new[] { vpm }));
+            Assert.Null(Repos.GetPackageArchive("com.weldaria.base", "3.0.0", providers).Result);
+            Assert.Null(Repos.GetPackageArchive(MockCuratedPackageProvider.UDON_SHARP_PACKAGE_NAME, "1.0.0", providers).Result);
 
             var git = new MockVRCGitPackageProvider();
             var project = new UnityProject(TestSetup.NewProject());

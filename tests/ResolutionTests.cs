@@ -92,6 +92,12 @@ namespace VRC.PackageManagement.Core.Tests
             Assert.True(Repos.GetAllDependencies(app, out var preferred, providers: providers, installedVersions: installed));
             Assert.Equal(("1.0.0", "2.3.0"), (preferred["com.example.lib"], preferred["com.example.core"]));
 
+            var needsCore = new Dictionary<string, string> { { "com.example.core", "^2.0.0" } };
+            var newer = Provider(app, Package("com.example.lib", "1.1.0", vpmDependencies: needsCore), Package("com.example.lib", "1.2.0", "2023.1", needsCore),
+                Package("com.example.core", "2.0.0"), Package("com.example.core", "2.1.0", "2023.1"), Package("com.example.core", "3.0.0"));
+            Assert.True(Repos.GetAllDependencies(app, out var compatible, providers: new[] { newer }, projectMajorVersion: 2022));
+            Assert.Equal(("1.1.0", "2.0.0"), (compatible["com.example.lib"], compatible["com.example.core"]));
+
             var broken = Package("com.example.broken", "1.0.0", vpmDependencies: new Dictionary<string, string> { { "com.example.missing", "1.x" } });
             Assert.False(Repos.GetAllDependencies(broken, out _, providers: providers));
         }

@@ -521,9 +521,7 @@ namespace VRC.PackageManagement.Core
                             return false;
                         }
 
-                        // projectMajorVersion is not passed down, so nested lookups skip the
-                        // engine-version check.
-                        if (GetAllDependencies(match, out var dep_nested, dependencies, providers, installedVersions))
+                        if (GetAllDependencies(match, out var dep_nested, dependencies, providers, installedVersions, projectMajorVersion))
                         {
 
                             dependencies = dep_nested;
@@ -569,7 +567,7 @@ namespace VRC.PackageManagement.Core
                     if (!dependencies.ContainsKey(package.Id))
                         dependencies.Add(package.Id, package.Version);
                     
-                    if (GetAllDependencies(match, out var dep_nested, dependencies, providers, installedVersions))
+                    if (GetAllDependencies(match, out var dep_nested, dependencies, providers, installedVersions, projectMajorVersion))
                     {
                         dependencies = dep_nested;
                     }

@@ -133,9 +133,7 @@ namespace VRC.PackageManagement.Core.Types.Providers
 
         public Task<FileSystemInfo> GetPackageArchive(string name, string version)
         {
-            // Returns a null task rather than a Task, so a caller that awaits this result gets a
-            // NullReferenceException instead of a null archive.
-            return null;
+            return Task.FromResult<FileSystemInfo>(null);
         }
     }
 }

@@ -154,8 +154,7 @@ namespace VRC.PackageManagement.Core.Types.Providers
         public Task<FileSystemInfo> GetPackageArchive(string name, string version)
         {
             VRCLibLogger.LogError("MockVPMPackageProvider does not provide this");
-            // Returns a null Task, so awaiting the result throws rather than yielding null.
-            return null;
+            return Task.FromResult<FileSystemInfo>(null);
         }
     }
 }

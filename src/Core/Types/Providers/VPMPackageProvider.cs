@@ -149,7 +149,10 @@ namespace VRC.PackageManagement.Core.Types.Providers
         public static VPMPackageProvider Create(SerializableCreationInfo info)
         {
             VPMPackageProvider provider = new VPMPackageProvider(info);
-            provider.Refresh();
+            if (!provider.Refresh())
+            {
+                return null;
+            }
 
             return provider;
         }
