@@ -100,6 +100,32 @@ namespace VRC.PackageManagement.Core.Tests
         }
 
         [Fact]
+        public void EveryLegacyPackageTheProjectHasIsRemovedWhateverItsPlaceInTheList()
+        {
+            var folder = TestSetup.NewFolder("com.example.link");
+            File.WriteAllText(Path.Combine(folder, "package.json"), VRCPackageManifest.ToJson(new VRCPackageManifest("com.example.link", "1.0.0", "Link", "Link")
+                { legacyPackages = new List<string> { "com.example.oldlink", "com.llealloo.audiolink" } }));
+            var settings = Settings.Load();
+            settings.userPackageFolders.Add(folder);
+            settings.Save();
+            try
+            {
+                var project = new UnityProject(TestSetup.NewProject());
+                Assert.True(project.AddVPMPackage("com.llealloo.audiolink"));
+
+                Assert.True(project.AddVPMPackage("com.example.link"));
+
+                Assert.Equal("1.0.0", LockedVersion(project, "com.example.link"));
+                Assert.Null(InstalledVersion(project, "com.llealloo.audiolink"));
+                Assert.Null(LockedVersion(project, "com.llealloo.audiolink"));
+            }
+            finally
+            {
+                new Settings().Save();
+            }
+        }
+
+        [Fact]
         public void IncompatibleAndUnknownPackagesAreRefused()
         {
             var path = TestSetup.NewProject();

@@ -52,6 +52,28 @@ namespace VRC.PackageManagement.Core.Tests
         }
 
         [Fact]
+        public async Task LegacyWorldWithoutPackagesIsMigratedFromAnyWorkingDirectory()
+        {
+            var path = LegacyWorld();
+            Directory.Delete(Path.Combine(path, "Packages"), true);
+            TestSetup.Write(path, "ProjectSettings/ProjectVersion.txt", "m_EditorVersion: 2017.4.28f1\n");
+            var workingDirectory = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(TestSetup.NewFolder());
+            try
+            {
+                var migrated = await UnityProject.MigrateLegacyProject(path);
+
+                AssertMigratedWorld(migrated);
+                Assert.Equal(File.ReadAllText(Path.Combine(Constants.TemplatesOfficialPath, "Base", "Packages", "manifest.json")),
+                    File.ReadAllText(Path.Combine(migrated.Path, "Packages", "manifest.json")));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(workingDirectory);
+            }
+        }
+
+        [Fact]
         public async Task LegacyWorldIsMigratedInPlaceAndSdk2IsRefused()
         {
             var path = LegacyWorld();
@@ -114,12 +136,29 @@ namespace VRC.PackageManagement.Core.Tests
         }
 
         [Fact]
+        public async Task UnresolvedWorld2019WithAudioLinkIsMigratedTo2022()
+        {
+            foreach (var inPlace in new[] { false, true })
+            {
+                var path = await World2019WithAudioLink();
+                var manifest = VPMProjectManifest.Load(path);
+                manifest.locked.Clear();
+                manifest.Save();
+                foreach (var folder in Directory.GetDirectories(Path.Combine(path, "Packages")))
+                    Directory.Delete(folder, true);
+
+                AssertMigratedTo2022(await UnityProject.Migrate2019ProjectTo2022(path, inPlace));
+            }
+        }
+
+        [Fact]
         public async Task BackupLeavesOutGeneratedAndHiddenFolders()
         {
-            var path = TestSetup.NewProject();
+            var path = TestSetup.NewProject(name: "MyWorld (1)");
             foreach (var folder in new[] { "Library", ".git", "Logs", "obj", "Temp" })
                 TestSetup.Write(path, folder + "/file.txt", folder);
             TestSetup.Write(path, "Assets/Scene.unity", "scene");
+            TestSetup.Write(path, "Templates/Template.txt", "template");
             var settings = Settings.Load();
             settings.projectBackupPath = TestSetup.NewFolder("Backups");
             settings.Save();
@@ -130,7 +169,7 @@ namespace VRC.PackageManagement.Core.Tests
                 Assert.True(success);
                 Assert.Equal(settings.projectBackupPath, Path.GetDirectoryName(archivePath));
                 using var zip = ZipFile.OpenRead(archivePath);
-                Assert.Equal(new[] { "Assets/Scene.unity", "Packages/manifest.json", "Packages/vpm-manifest.json", "ProjectSettings/ProjectVersion.txt" },
+                Assert.Equal(new[] { "Assets/Scene.unity", "Packages/manifest.json", "Packages/vpm-manifest.json", "ProjectSettings/ProjectVersion.txt", "Templates/Template.txt" },
                     zip.Entries.Select(e => e.FullName).OrderBy(n => n, System.StringComparer.Ordinal));
             }
             finally

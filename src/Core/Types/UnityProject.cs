@@ -878,6 +878,12 @@ namespace VRC.PackageManagement.Core.Types
                     return false;
                 }
 
+                // A package that the project doesn't have is skipped, not counted as a failure.
+                if (!VPMProjectManifest.Load(Path).locked.ContainsKey(packageToRemove))
+                {
+                    continue;
+                }
+
                 if (!RemoveVPMPackage(packageToRemove, true))
                 {
                     VRCLibLogger.LogError("Failed to remove package " + packageToRemove);
@@ -1078,9 +1084,7 @@ namespace VRC.PackageManagement.Core.Types
             var manifestPath = System.IO.Path.Combine(destDirectory, "Packages", "manifest.json");
             if (!File.Exists(manifestPath))
             {
-                // This path is relative, so it resolves against the process working directory, not
-                // against the project.
-                var builtInManifest = System.IO.Path.Combine("Templates", "Base", "Packages", "manifest.json");
+                var builtInManifest = System.IO.Path.Combine(Templates.OfficialTemplatePath, "Base", "Packages", "manifest.json");
 
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(manifestPath));
                 File.Copy(builtInManifest, manifestPath);
@@ -1091,15 +1095,15 @@ namespace VRC.PackageManagement.Core.Types
 
         /// <summary>
         /// This builds FastZip's ";"-separated exclusion filter. Each entry is prefixed with "-"
-        /// and has its backslashes and slashes escaped for use as a regex.
+        /// and matches exactly that folder's full path as a regex.
         /// </summary>
         private string MakeDirFilterStringFromList(List<string> values)
         {
             var result = new StringBuilder();
             foreach (var dir in values)
             {
-                var p = System.IO.Path.Combine(Path, dir).Replace("\\", "\\\\").Replace("/", "\\/");
-                result.Append("-" + p + ";");
+                var p = Regex.Escape(System.IO.Path.Combine(Path, dir)).Replace(";", "\\;");
+                result.Append("-^" + p + "$;");
             }
             return result.ToString();
         }
