@@ -44,8 +44,9 @@ namespace VRC.PackageManagement.Core.Tests
         public void GitPackageNeededByAFeedPackageIsKeptUnlessForced()
         {
             var listingPath = Path.Combine(TestSetup.NewFolder(), "listing.json");
+            var needsLib = new Dictionary<string, string> { { "com.example.lib", "1.0.0" } };
             File.WriteAllBytes(listingPath, LocalServer.Listing("com.example.local",
-                new VRCPackageManifest("com.example.app", "1.0.0", "", "App", new Dictionary<string, string> { { "com.example.lib", "1.0.0" } })));
+                new VRCPackageManifest("com.example.app", "1.0.0", "", "App", needsLib), new VRCPackageManifest("com.example.app", "1.1.0", "", "App", needsLib)));
             var path = TestSetup.NewProject();
             TestSetup.Write(path, "Packages/manifest.json", "{ \"dependencies\": { \"com.example.app\": \"1.0.0\", \"com.example.lib\": \"1.0.0\" } }");
             var project = new UnityProject(path);
@@ -70,6 +71,8 @@ namespace VRC.PackageManagement.Core.Tests
             var gitUrl = "https://github.com/example/tool.git";
             var listingPath = Path.Combine(TestSetup.NewFolder(), "listing.json");
             File.WriteAllBytes(listingPath, LocalServer.Listing("com.example.local", new VRCPackageManifest("com.example.git", "2.0.0", "From the feed", "Git Tool", url: gitUrl)));
+            var secondListingPath = Path.Combine(TestSetup.NewFolder(), "listing.json");
+            File.WriteAllBytes(secondListingPath, LocalServer.Listing("com.example.second", new VRCPackageManifest("com.example.git", "2.0.0", "From the second feed", "Git Tool", url: gitUrl)));
             var path = TestSetup.NewProject();
             TestSetup.Write(path, "Packages/manifest.json", "{ \"dependencies\": { \"com.example.git\": \"" + gitUrl + "#1.0.0\", \"com.unity.timeline\": \"1.2.0\" } }");
             TestSetup.Write(path, "Packages/packages-lock.json",
@@ -79,6 +82,7 @@ namespace VRC.PackageManagement.Core.Tests
             try
             {
                 Assert.True(Repos.AddLocalRepo(listingPath));
+                Assert.True(Repos.AddLocalRepo(secondListingPath));
 
                 project.UpdateGitPackage(Repos.GetLatestPackage("com.example.git"));
 
@@ -88,6 +92,11 @@ namespace VRC.PackageManagement.Core.Tests
                 Assert.Equal("From the feed", project.Provider.GetPackage("com.example.git").Description);
                 Assert.Equal("1.2.0", project.Provider.GetPackage("com.unity.timeline").Version);
                 Assert.Null(project.Provider.GetPackage("com.example.missing"));
+
+                var unopened = TestSetup.NewProject();
+                TestSetup.Write(unopened, "Packages/manifest.json", "{ \"dependencies\": { \"com.example.git\": \"" + gitUrl + "#1.0.0\" } }");
+                new UnityProject(unopened).UpdateGitPackage(Repos.GetLatestPackage("com.example.git"));
+                Assert.Equal(gitUrl, Manifest(unopened).dependencies["com.example.git"]);
             }
             finally
             {

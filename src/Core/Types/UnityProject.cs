@@ -1968,12 +1968,11 @@ namespace VRC.PackageManagement.Core.Types
                 {
                     try
                     {
-                        // Single throws when a package is missing from the repos or listed twice.
-                        // Both cases are treated as local packages and skipped.
-                        IVRCPackage sourcePackage =
-                            allPackages.Single(p => p.Id == package.Id);
-                        if ((sourcePackage.Dependencies != null && sourcePackage.Dependencies.ContainsKey(id)) ||
-                            (sourcePackage.GitDependencies != null && sourcePackage.GitDependencies.ContainsKey(id)))
+                        // Every version that the repos list is checked. A package that no repo
+                        // lists is a local package and is skipped.
+                        if (allPackages.Where(p => p.Id == package.Id).Any(sourcePackage =>
+                            (sourcePackage.Dependencies != null && sourcePackage.Dependencies.ContainsKey(id)) ||
+                            (sourcePackage.GitDependencies != null && sourcePackage.GitDependencies.ContainsKey(id))))
                         {
                             VRCLibLogger.LogError("Could not remove " + id + " due to it being a dependency of " +
                                                   package.Title);

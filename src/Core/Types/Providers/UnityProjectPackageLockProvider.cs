@@ -16,8 +16,8 @@ namespace VRC.PackageManagement.Core.Types.Providers
         private UnityProjectLockManifest _manifest;
 
         /// <summary>
-        /// If the lock file does not exist, fields stay null and RemovePackage will throw on the
-        /// null manifest.
+        /// If the lock file does not exist, fields stay null and RemovePackage has nothing to
+        /// remove.
         /// </summary>
         public UnityProjectPackageLockProvider(string projectPath)
         {
@@ -42,7 +42,7 @@ namespace VRC.PackageManagement.Core.Types.Providers
         /// </summary>
         public bool RemovePackage(IVRCPackage package)
         {
-            if (_manifest.dependencies.ContainsKey(package.Id))
+            if (_manifest != null && _manifest.dependencies.ContainsKey(package.Id))
             {
                 _manifest.dependencies.Remove(package.Id);
                 

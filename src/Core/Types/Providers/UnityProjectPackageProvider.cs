@@ -116,11 +116,11 @@ namespace VRC.PackageManagement.Core.Types.Providers
             {
                 // find first package manifest that references this package, in practice they should all reference the same
                 var packagesById = new Dictionary<string, IVRCPackageVersionList>();
-                // Add throws if two repos list the same package id.
+                // The first repo that lists a package id is kept.
                 foreach (var packageProvider in Repos.GetAll)
                 {
                     foreach (var kv in packageProvider.GetAllWithVersions())
-                        packagesById.Add(kv.Key, kv.Value);
+                        packagesById.TryAdd(kv.Key, kv.Value);
                 }
 
                 if (packagesById.TryGetValue(id, out var versionList))
