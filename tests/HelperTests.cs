@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using VRC.PackageManagement.Core.Types;
 using VRC.PackageManagement.Core.Types.Packages;
 using VRC.PackageManagement.Core.Types.Providers;
@@ -203,7 +204,7 @@ namespace VRC.PackageManagement.Core.Tests
         }
 
         [Fact]
-        public void InMemoryProvidersResolveWhatTheyHold()
+        public async Task InMemoryProvidersResolveWhatTheyHold()
         {
             var vpm = new MockVPMPackageProvider(true);
             vpm.AddPackage("com.example.app", "1.0.0", new VRCPackageManifest("com.example.app", "1.0.0", "", "")
@@ -215,8 +216,8 @@ namespace VRC.PackageManagement.Core.Tests
             Assert.True(Repos.GetAllDependencies(vpm.GetPackage("com.example.app"), out var dependencies, providers: providers));
             Assert.Equal(new Dictionary<string, string> { { "com.example.app", "1.0.0" }, { "com.weldaria.base", "3.0.0" }, { "com.weldaria.udonsharp", "1.0.0" } }, dependencies);
             Assert.False(Repos.GetAllDependencies(vpm.GetPackage("com.example.app"), out _, providers: new[] { vpm }));
-            Assert.Null(Repos.GetPackageArchive("com.weldaria.base", "3.0.0", providers).Result);
-            Assert.Null(Repos.GetPackageArchive(MockCuratedPackageProvider.UDON_SHARP_PACKAGE_NAME, "1.0.0", providers).Result);
+            Assert.Null(await Repos.GetPackageArchive("com.weldaria.base", "3.0.0", providers));
+            Assert.Null(await Repos.GetPackageArchive(MockCuratedPackageProvider.UDON_SHARP_PACKAGE_NAME, "1.0.0", providers));
 
             var git = new MockVRCGitPackageProvider();
             var project = new UnityProject(TestSetup.NewProject());
