@@ -1966,22 +1966,15 @@ namespace VRC.PackageManagement.Core.Types
 
                 foreach (var package in _provider.GetAll())
                 {
-                    try
+                    // Every version that the repos list is checked. A package that no repo lists
+                    // is a local package and is skipped.
+                    if (allPackages.Where(p => p.Id == package.Id).Any(sourcePackage =>
+                        (sourcePackage.Dependencies != null && sourcePackage.Dependencies.ContainsKey(id)) ||
+                        (sourcePackage.GitDependencies != null && sourcePackage.GitDependencies.ContainsKey(id))))
                     {
-                        // Every version that the repos list is checked. A package that no repo
-                        // lists is a local package and is skipped.
-                        if (allPackages.Where(p => p.Id == package.Id).Any(sourcePackage =>
-                            (sourcePackage.Dependencies != null && sourcePackage.Dependencies.ContainsKey(id)) ||
-                            (sourcePackage.GitDependencies != null && sourcePackage.GitDependencies.ContainsKey(id))))
-                        {
-                            VRCLibLogger.LogError("Could not remove " + id + " due to it being a dependency of " +
-                                                  package.Title);
-                            return false;
-                        }
-                    }
-                    catch (Exception)
-                    {
-                        // Local package
+                        VRCLibLogger.LogError("Could not remove " + id + " due to it being a dependency of " +
+                                              package.Title);
+                        return false;
                     }
                 }
             }
