@@ -178,11 +178,7 @@ namespace VRC.PackageManagement.Core.Tests
         [Fact]
         public async Task FolderPackageFromTheUserPackageFoldersIsHandedOverAsItsFolder()
         {
-            var folder = TestSetup.NewFolder("com.example.folder");
-            File.WriteAllText(Path.Combine(folder, "package.json"), VRCPackageManifest.ToJson(new VRCPackageManifest("com.example.folder", "1.0.0", "Folder", "Folder")));
-            var settings = Settings.Load();
-            settings.userPackageFolders.Add(folder);
-            settings.Save();
+            var folder = Assert.Single(TestSetup.AddFolderPackages(new VRCPackageManifest("com.example.folder", "1.0.0", "Folder", "Folder")));
             try
             {
                 var archive = await Repos.GetPackageArchive("com.example.folder", "1.0.0");

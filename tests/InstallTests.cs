@@ -102,12 +102,8 @@ namespace VRC.PackageManagement.Core.Tests
         [Fact]
         public void EveryLegacyPackageTheProjectHasIsRemovedWhateverItsPlaceInTheList()
         {
-            var folder = TestSetup.NewFolder("com.example.link");
-            File.WriteAllText(Path.Combine(folder, "package.json"), VRCPackageManifest.ToJson(new VRCPackageManifest("com.example.link", "1.0.0", "Link", "Link")
-                { legacyPackages = new List<string> { "com.example.oldlink", "com.llealloo.audiolink" } }));
-            var settings = Settings.Load();
-            settings.userPackageFolders.Add(folder);
-            settings.Save();
+            TestSetup.AddFolderPackages(new VRCPackageManifest("com.example.link", "1.0.0", "Link", "Link")
+                { legacyPackages = new List<string> { "com.example.oldlink", "com.llealloo.audiolink" } });
             try
             {
                 var project = new UnityProject(TestSetup.NewProject());

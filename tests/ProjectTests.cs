@@ -81,13 +81,8 @@ namespace VRC.PackageManagement.Core.Tests
         [Fact]
         public void PackageIsRemovedUnlessItIsNeeded()
         {
-            var app = TestSetup.NewFolder("com.example.app");
-            var lib = TestSetup.NewFolder("com.example.lib");
-            File.WriteAllText(Path.Combine(app, "package.json"), VRCPackageManifest.ToJson(new VRCPackageManifest("com.example.app", "1.0.0", "", "") { vpmDependencies = new Dictionary<string, string> { { "com.example.lib", "1.x" } } }));
-            File.WriteAllText(Path.Combine(lib, "package.json"), VRCPackageManifest.ToJson(new VRCPackageManifest("com.example.lib", "1.0.0", "", "")));
-            var settings = Settings.Load();
-            settings.userPackageFolders.AddRange(new[] { app, lib });
-            settings.Save();
+            TestSetup.AddFolderPackages(new VRCPackageManifest("com.example.app", "1.0.0", "", "") { vpmDependencies = new Dictionary<string, string> { { "com.example.lib", "1.x" } } },
+                new VRCPackageManifest("com.example.lib", "1.0.0", "", ""));
             try
             {
                 var project = new UnityProject(TestSetup.NewProject());

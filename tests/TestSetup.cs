@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using VRC.PackageManagement.Core.Types.Packages;
@@ -70,6 +71,23 @@ namespace VRC.PackageManagement.Core.Tests
             Write(path, "ProjectSettings/ProjectVersion.txt", "m_EditorVersion: " + editorVersion + "\n");
             Write(path, "Packages/manifest.json", "{ \"dependencies\": {} }");
             return path;
+        }
+
+        /// <summary>
+        /// Writes each manifest into a folder of its own and saves those folders as the user's
+        /// package folders.
+        /// </summary>
+        public static List<string> AddFolderPackages(params VRCPackageManifest[] manifests)
+        {
+            var settings = Settings.Load();
+            foreach (var manifest in manifests)
+            {
+                var folder = NewFolder(manifest.Id);
+                File.WriteAllText(Path.Combine(folder, "package.json"), VRCPackageManifest.ToJson(manifest));
+                settings.userPackageFolders.Add(folder);
+            }
+            settings.Save();
+            return settings.userPackageFolders;
         }
 
         public static string Write(string root, string relativePath, string contents)
