@@ -96,7 +96,7 @@ namespace VRC.PackageManagement
         public bool Refresh()
         {
             // The 10000 passed here is the client's timeout setting.
-            var wc = new VRCWebClient(10000);
+            using var wc = new VRCWebClient(10000);
             try
             {
                 string download = wc.DownloadString(_remoteUrl);
@@ -106,6 +106,7 @@ namespace VRC.PackageManagement
                 if (!string.IsNullOrWhiteSpace(download))
                 {
                     LoadPackagesFromJson(download);
+                    File.WriteAllText(_path, download);
                         
                     return true;
                 }
@@ -166,11 +167,14 @@ namespace VRC.PackageManagement
         }
 
         /// <summary>
-        /// The saved file is written from _versions, which this Add does not update.
+        /// The saved file is written from _versions, so the package is added there too.
         /// </summary>
         public void AddPackage(VRCPackageManifest package)
         {
             _packages.Add(package);
+            _versions ??= new Dictionary<string, VRCPackageVersionList>();
+            if (!_versions.TryAdd(package.Id, new VRCPackageVersionList(package)))
+                _versions[package.Id].versions[package.Version] = package;
             SavePackagesToDisk();
         }
 
@@ -182,7 +186,8 @@ namespace VRC.PackageManagement
         {
             if (_packages == null) return;
 
-            var str = JsonConvert.SerializeObject(_versions, Settings.JsonWriteOptions);
+            // Written in the repo list form that LoadPackagesFromDisk reads.
+            var str = JsonConvert.SerializeObject(new { name = _description.name, packages = _versions }, Settings.JsonWriteOptions);
             File.WriteAllText(_path, str);
         }
 

@@ -65,8 +65,8 @@ namespace VRC.PackageManagement
                     if (package != null)
                     {
                         _packages.Add(package);
-                        // Dictionary.Add throws if two folders declare the same package id.
-                        _packagesWithVersions.Add(package.Id, new VRCPackageVersionList(package));
+                        // The first folder that declares a package id keeps it.
+                        _packagesWithVersions.TryAdd(package.Id, new VRCPackageVersionList(package));
                         _packageNames.Add(package.Id);
                     }
                 }

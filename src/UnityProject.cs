@@ -320,6 +320,12 @@ namespace VRC.PackageManagement
             var output = await MakeUnityAsyncProcess(args, Settings.Load().pathToUnityExe);
             // On success the editor output is kept inside the migrated project. On failure it goes
             // to the log folder, and the returned project is marked invalid but still returned.
+            if (output == null)
+            {
+                newProject.valid = false;
+                return newProject;
+            }
+
             if (output.ExitCode.Equals(0))
             {
                 File.WriteAllText(System.IO.Path.Combine(newProject.Path, "migration-log.txt"), output.StdOut);
@@ -388,6 +394,7 @@ namespace VRC.PackageManagement
         /// </summary>
         private static async Task<UnityProject> PrepareProjectMigrateWithoutCopy(UnityProject project, List<string> deleteFolders, List<string> deleteFiles, CancellationToken token)
         {
+            var projectSdkType = project.GetSDKType();
             foreach (var folder in deleteFolders)
             {
                 if (token.IsCancellationRequested)
@@ -418,9 +425,8 @@ namespace VRC.PackageManagement
                 await Task.Run(() => File.Delete(fullPath));
             }
 
-            // The SDK kind is read again after the deletions and is still expected to be a legacy
-            // kind, because no packages have been added yet.
-            if (!UpdateProjectSettings(project.Path, project.GetSDKType()))
+            // The SDK kind is read before the deletions, which remove the folders it is detected by.
+            if (!UpdateProjectSettings(project.Path, projectSdkType))
             {
                 return null;
             }
@@ -514,9 +520,8 @@ namespace VRC.PackageManagement
             var packageManifestPath = System.IO.Path.Combine(destDirectory, "Packages", "manifest.json");
             if (!File.Exists(packageManifestPath))
             {
-                // This path is relative and resolves against the process's working directory, not
-                // Templates.OfficialTemplatePath. An existing manifest.json is never replaced.
-                string packageManifestTemplatePath = System.IO.Path.Combine("Templates", "Base", "Packages", "manifest.json");
+                // An existing manifest.json is never replaced.
+                string packageManifestTemplatePath = System.IO.Path.Combine(Templates.OfficialTemplatePath, "Base", "Packages", "manifest.json");
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(packageManifestPath));
                 File.Copy(packageManifestTemplatePath, packageManifestPath);
             }
@@ -557,7 +562,7 @@ namespace VRC.PackageManagement
         public static bool IsPreUPMProject(string path)
         {
             var proj = new UnityProject(path);
-            return proj.IsPreUPMProject();
+            return proj.valid && proj.IsPreUPMProject();
         }
 
         public bool IsPreUPMProject()
@@ -595,9 +600,9 @@ namespace VRC.PackageManagement
 
             var dependencies = new List<(string, string)>();
 
-            // Dependencies are read only when GitDependencies is not null. Union compares
-            // key/value pairs, so the same key with two different values is added twice.
-            var allDependencies = manifest.GitDependencies?.Union(manifest.Dependencies ?? new Dictionary<string, string>());
+            // Union compares key/value pairs, so the same key with two different values is added
+            // twice.
+            var allDependencies = (manifest.GitDependencies ?? new Dictionary<string, string>()).Union(manifest.Dependencies ?? new Dictionary<string, string>());
             if (allDependencies != null)
             {
                 foreach (var dependency in allDependencies)
@@ -655,11 +660,11 @@ namespace VRC.PackageManagement
             {
                 try
                 {
-                    // Single throws when a package appears in zero repos or in several. The empty
-                    // catch then skips the dependency check for that package.
-                    var latest = packages.Single(p => p.Id == package.Id);
-                    if ((latest.dependencies != null && latest.dependencies.ContainsKey(id)) ||
-                        (latest.gitDependencies != null && latest.gitDependencies.ContainsKey(id)))
+                    // Every version that the repos list is checked. A package that no repo lists
+                    // is a local package and is skipped.
+                    if (packages.Where(p => p.Id == package.Id).Any(latest =>
+                        (latest.dependencies != null && latest.dependencies.ContainsKey(id)) ||
+                        (latest.gitDependencies != null && latest.gitDependencies.ContainsKey(id))))
                     {
                         VRCLibLogger.LogError("Could not remove " + id + " due to it being a dependency of " +
                                               package.name);
@@ -701,7 +706,7 @@ namespace VRC.PackageManagement
         public static bool OpenProject(string path)
         {
             if (!Core.Utilities.FolderIsUnityProject(path)) return false;
-            Process p = MakeNewUnityProcess();
+            using Process p = MakeNewUnityProcess();
             if (p == null)
             {
                 return false;
@@ -841,7 +846,7 @@ namespace VRC.PackageManagement
                 var templatePathArgs = templatePath == null ? "" : " -cloneFromTemplate \"" + templatePath + "\"";
                 var quitAfterCreateArg = quitAfterCreate ? " -quit" : "";
                 
-                Process p = MakeNewUnityProcess(pathToUnityExe);
+                using Process p = MakeNewUnityProcess(pathToUnityExe);
                 if (p == null)
                 {
                     return false;

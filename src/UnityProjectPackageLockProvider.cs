@@ -18,7 +18,7 @@ namespace VRC.PackageManagement
         {
             var path = GetManifestPath(projectPath);
             
-            // When the file is missing, every field stays null, and RemovePackage then throws.
+            // When the file is missing, every field stays null, and RemovePackage removes nothing.
             if (!File.Exists(path))
                 return;
             
@@ -38,7 +38,7 @@ namespace VRC.PackageManagement
         /// </summary>
         public bool RemovePackage(IVRCPackage package)
         {
-            if (_manifest.dependencies.ContainsKey(package.Id))
+            if (_manifest != null && _manifest.dependencies.ContainsKey(package.Id))
             {
                 _manifest.dependencies.Remove(package.Id);
 

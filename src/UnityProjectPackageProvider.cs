@@ -46,14 +46,13 @@ namespace VRC.PackageManagement
             _packages.Clear();
             _packagesWithVersions.Clear();
 
-            // If the file vanished after construction, manifest is null and this line throws.
-            if (manifest.dependencies == null) return;
+            // If the file vanished after construction, manifest is null and the lists stay empty.
+            if (manifest?.dependencies == null) return;
             
-            //Populate local cache
+            //Populate local cache, names first, because GetPackage checks them
+            _packageNames.UnionWith(manifest.dependencies.Keys);
             foreach (var dependency in manifest.dependencies)
             {
-                // This runs while the names set is being rebuilt, so GetPackage finds only ids
-                // already added and returns null for the rest.
                 var foundVersion = GetPackage(dependency.Key);
                 
                 //If the version can't be found, fake the version
@@ -108,7 +107,7 @@ namespace VRC.PackageManagement
             string pkgReference;
             if (GetManifest().dependencies.TryGetValue(id, out pkgReference))
             {
-                if (pkgReference.StartsWith("https://github.com"))
+                if (pkgReference?.StartsWith("https://github.com") == true)
                 {
                     return VRCPackageManifest.GetManifestFromGitHub(pkgReference);
                 }
@@ -118,9 +117,8 @@ namespace VRC.PackageManagement
             var cacheDir = Path.Combine(_projectPath, "Library", "PackageCache");
             if (!Directory.Exists(cacheDir)) return null;
 
-            // Matches by prefix and takes the first folder, so an id that is the prefix of another
-            // id can pick the wrong folder.
-            var directories = Directory.GetDirectories(cacheDir, $"{id}*", SearchOption.TopDirectoryOnly);
+            // Unity names these folders "<id>@<version or hash>".
+            var directories = Directory.GetDirectories(cacheDir, $"{id}@*", SearchOption.TopDirectoryOnly);
             if (directories.Length == 0) return null;
 
             var path = Path.Combine(directories[0], "package.json");

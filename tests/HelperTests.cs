@@ -146,9 +146,19 @@ namespace VRC.PackageManagement.Core.Tests
             Assert.Throws<ArgumentException>(() => older.GetChangeType(new VRCPackageManifest("com.example.tool", "1.0.0", "", "")));
             Assert.Throws<ArgumentException>(() => older.GetChangeType(new VRCPackageManifest("com.example.other", "2.0.0", "", "")));
 
+            var withTimeline = new VRCPackageManifest("com.example.tool", "1.0.0", "", "", new Dictionary<string, string> { { "com.unity.timeline", "1.2.0" } });
+            foreach (var sdk in new[] { "com.weldaria.worlds", "com.weldaria.avatars" })
+            {
+                var project = TestSetup.NewProject();
+                TestSetup.Write(project, "Packages/vpm-manifest.json", "{ \"dependencies\": { \"" + sdk + "\": { \"version\": \"3.1.0\" } } }");
+                Assert.True(withTimeline.CanBeAddedTo(new UnityProject(project)));
+            }
+            Assert.Equal(new Dictionary<string, string> { { "com.unity.timeline", "1.2.0" } }, withTimeline.Dependencies);
+
             var upm = UPMPackage.FromPath(TestSetup.Write(dir, "upm.json", "{ \"name\": \"com.unity.timeline\", \"version\": \"1.2.0\", \"unity\": \"2019.4\", \"dependencies\": { \"com.unity.modules.audio\": \"1.0.0\" } }"));
             Assert.Equal(("com.unity.timeline", "1.2.0", "2019.4", "1.0.0"), (upm.Id, upm.Version, upm.UnityVersion, upm.Dependencies["com.unity.modules.audio"]));
             Assert.Null(upm.VPMDependencies);
+            Assert.Equal("2019.4", new UPMPackage((IVRCPackage)upm).UnityVersion);
         }
 
         [Fact]

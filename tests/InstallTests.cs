@@ -103,7 +103,7 @@ namespace VRC.PackageManagement.Core.Tests
         public void EveryLegacyPackageTheProjectHasIsRemovedWhateverItsPlaceInTheList()
         {
             TestSetup.AddFolderPackages(new VRCPackageManifest("com.example.link", "1.0.0", "Link", "Link")
-                { legacyPackages = new List<string> { "com.example.oldlink", "com.llealloo.audiolink" } });
+                { legacyPackages = new List<string> { "com.example.oldlink", "com.llealloo.audiolink" }, legacyFolders = new Dictionary<string, string> { { "Assets/..", "" } } });
             try
             {
                 var project = new UnityProject(TestSetup.NewProject());
@@ -111,6 +111,7 @@ namespace VRC.PackageManagement.Core.Tests
 
                 Assert.True(project.AddVPMPackage("com.example.link"));
 
+                Assert.True(Directory.Exists(project.AssetsPath));
                 Assert.Equal("1.0.0", LockedVersion(project, "com.example.link"));
                 Assert.Null(InstalledVersion(project, "com.llealloo.audiolink"));
                 Assert.Null(LockedVersion(project, "com.llealloo.audiolink"));

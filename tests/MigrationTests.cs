@@ -186,7 +186,9 @@ namespace VRC.PackageManagement.Core.Tests
             var plain = Utilities.CreateStarterPackage("com.example.tools", dir);
             Assert.Equal(Path.Combine(dir, "com.example.tools"), plain);
             Assert.Equal("0.0.1", VRCPackageManifest.GetManifestAtPath(Path.Combine(plain, "package.json")).Version);
-            Assert.Equal(new[] { "com.example.tools" }, Asmdef(plain, "Editor/com.example.tools.Editor.asmdef").references);
+            var editorAsmdef = Asmdef(plain, "Editor/com.example.tools.Editor.asmdef");
+            Assert.Equal(new[] { "com.example.tools" }, editorAsmdef.references);
+            Assert.Equal(new[] { "Editor" }, editorAsmdef.includePlatforms);
             Assert.Empty(Asmdef(plain, "Runtime/com.example.tools.asmdef").references);
             Assert.StartsWith("# com.example.tools by ", File.ReadAllText(Path.Combine(plain, "README.md")));
 

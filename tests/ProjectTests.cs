@@ -35,6 +35,7 @@ namespace VRC.PackageManagement.Core.Tests
             Assert.False(project.HasPackage("com.weldaria.base"));
             Assert.Equal("3.0.0", project.GetLatestPackageVersion("com.weldaria.worlds").Version);
             Assert.False(UnityProject.IsPreUPMProject(path));
+            Assert.False(UnityProject.IsPreUPMProject(TestSetup.NewFolder()));
 
             File.Delete(Path.Combine(path, "ProjectSettings", "ProjectVersion.txt"));
             Assert.False(project.TryGetMajorProjectVersion(out _));

@@ -98,6 +98,12 @@ namespace VRC.PackageManagement.Core.Tests
             Assert.True(Repos.GetAllDependencies(app, out var compatible, providers: new[] { newer }, projectMajorVersion: 2022));
             Assert.Equal(("1.1.0", "2.0.0"), (compatible["com.example.lib"], compatible["com.example.core"]));
 
+            var suite = Package("com.example.suite", "1.0.0", vpmDependencies: new Dictionary<string, string> { { "com.example.core", "2.0.0" }, { "com.example.plugin", "1.0.0" }, { "com.example.extra", "1.0.0" } });
+            var upgrading = Provider(suite, Package("com.example.core", "2.0.0"), Package("com.example.core", "2.3.0"),
+                Package("com.example.plugin", "1.0.0", vpmDependencies: new Dictionary<string, string> { { "com.example.core", ">=2.3.0" } }), Package("com.example.extra", "1.0.0", vpmDependencies: needsCore));
+            Assert.True(Repos.GetAllDependencies(suite, out var upgraded, providers: new[] { upgrading }));
+            Assert.Equal("2.3.0", upgraded["com.example.core"]);
+
             var broken = Package("com.example.broken", "1.0.0", vpmDependencies: new Dictionary<string, string> { { "com.example.missing", "1.x" } });
             Assert.False(Repos.GetAllDependencies(broken, out _, providers: providers));
         }

@@ -87,6 +87,11 @@ namespace VRC.PackageManagement.Core.Tests
 
             TestSetup.Write(template, "ProjectSettings/ProjectVersion.txt", "m_EditorVersion: 2021.3.0f1");
             TestSetup.Write(template, "Packages/vpm-manifest.json", "{ \"dependencies\": {} }");
+            var unlisted = Path.Combine(TestSetup.NewFolder(), "Unlisted");
+            Assert.True(await Templates.CreateProjectFromTemplate(unlisted, template));
+            Assert.True(Directory.Exists(unlisted));
+
+            File.Delete(Path.Combine(template, "ProjectSettings", "ProjectSettings.asset"));
             var failing = Path.Combine(TestSetup.NewFolder(), "Failing");
             Assert.False(await Templates.CreateProjectFromTemplate(failing, template));
             Assert.False(Directory.Exists(failing));

@@ -38,6 +38,9 @@ namespace VRC.PackageManagement.Core.Tests
             Assert.False(project.RemoveGitPackage("com.example.local"));
             Assert.False(project.HasPackage("com.example.local"));
             Assert.Equal("https://registry.example", Assert.Single(Manifest(path).scopedRegistries).url);
+
+            TestSetup.Write(path, "Packages/manifest.json", "{ not json");
+            Assert.Empty(new UnityProject(path).Provider.GetAll());
         }
 
         [Fact]
@@ -77,7 +80,7 @@ namespace VRC.PackageManagement.Core.Tests
             TestSetup.Write(path, "Packages/manifest.json", "{ \"dependencies\": { \"com.example.git\": \"" + gitUrl + "#1.0.0\", \"com.unity.timeline\": \"1.2.0\" } }");
             TestSetup.Write(path, "Packages/packages-lock.json",
                 "{ \"dependencies\": { \"com.example.git\": { \"version\": \"" + gitUrl + "#1.0.0\", \"depth\": 0, \"source\": \"git\" }, \"com.unity.timeline\": { \"version\": \"1.2.0\", \"depth\": 0, \"source\": \"registry\" } } }");
-            TestSetup.Write(path, "Library/PackageCache/com.unity.timeline@1.2.0/package.json", "{ \"name\": \"com.unity.timeline\", \"version\": \"1.2.0\" }");
+            TestSetup.Write(path, "Library/PackageCache/com.unity.timeline@1.2.0/package.json", "{ \"name\": \"com.unity.timeline\", \"version\": \"1.2.0\", \"description\": \"Timeline\" }");
             var project = new UnityProject(path);
             try
             {
@@ -91,11 +94,13 @@ namespace VRC.PackageManagement.Core.Tests
                 Assert.Equal(gitUrl, Manifest(path).dependencies["com.example.git"]);
                 Assert.Equal("From the feed", project.Provider.GetPackage("com.example.git").Description);
                 Assert.Equal("1.2.0", project.Provider.GetPackage("com.unity.timeline").Version);
+                Assert.Contains(project.Provider.GetAll(), p => p.Id == "com.unity.timeline" && p.Description == "Timeline");
                 Assert.Null(project.Provider.GetPackage("com.example.missing"));
 
                 var unopened = TestSetup.NewProject();
                 TestSetup.Write(unopened, "Packages/manifest.json", "{ \"dependencies\": { \"com.example.git\": \"" + gitUrl + "#1.0.0\" } }");
                 new UnityProject(unopened).UpdateGitPackage(Repos.GetLatestPackage("com.example.git"));
+                Assert.False(new VRC.PackageManagement.UnityProjectPackageLockProvider(unopened).RemovePackage(Repos.GetLatestPackage("com.example.git")));
                 Assert.Equal(gitUrl, Manifest(unopened).dependencies["com.example.git"]);
             }
             finally

@@ -528,9 +528,7 @@ namespace VRC.PackageManagement.Core
 
                             VRCLibLogger.LogInfo($"Dependency list upgrading {dependency} from {dependencies[dependency]} to {dependencyVersion}");
 
-                            // The stored value becomes the range text itself rather than the
-                            // resolved version.
-                            dependencies[dependency] = dependencyVersion;
+                            dependencies[dependency] = match.Version;
                         }
                         else
                         {

@@ -136,7 +136,7 @@ namespace VRC.PackageManagement.Core
                     {
                         // If a specific unity project is our target attempt to target the major minor version of that edition - this only applies to legacy projects with incomplete manifests
                         if (project.TryGetProjectVersion(out string ver))
-                            package = bestMatch[0].VersionsDescending.First(v => ver.StartsWith(((VRCPackageManifest)v).unity));
+                            package = bestMatch[0].VersionsDescending.FirstOrDefault(v => ((VRCPackageManifest)v).unity is string unity && ver.StartsWith(unity)) ?? bestMatch[0].LatestVersion;
                         else // Normally new Projects dont have a manifest - its initializes once they open it.
                             package = bestMatch[0].LatestVersion;
                     }

@@ -54,9 +54,9 @@ namespace VRC.PackageManagement.Core.Types
             // Overflow from the 397 multiplications wraps instead of throwing.
             unchecked
             {
-                var hashCode = Name.GetHashCode();
+                var hashCode = Name?.GetHashCode() ?? 0;
                 hashCode = (hashCode * 397) ^ Size.GetHashCode();
-                hashCode = (hashCode * 397) ^ Hash.GetHashCode();
+                hashCode = (hashCode * 397) ^ (Hash?.GetHashCode() ?? 0);
                 return hashCode;
             }
         }

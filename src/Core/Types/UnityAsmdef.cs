@@ -54,9 +54,13 @@ namespace VRC.PackageManagement.Core.Types
                 }
             }
 
-            // The editor assembly references the runtime one by the unsuffixed name.
+            // The editor assembly references the runtime one by the unsuffixed name, and is built
+            // for the editor only.
             if (isEditorDef)
+            {
                 references.Add(name);
+                includePlatforms.Add("Editor");
+            }
         }
     }
 }

@@ -594,7 +594,7 @@ namespace VRC.PackageManagement.Core.Types
             var assetsPathUri = new Uri(AssetsPath);
             var filePathUri = new Uri(enumerable.First());
             var relativePath = assetsPathUri.MakeRelativeUri(filePathUri);
-            path = relativePath.ToString().Replace('/', System.IO.Path.DirectorySeparatorChar);
+            path = Uri.UnescapeDataString(relativePath.ToString()).Replace('/', System.IO.Path.DirectorySeparatorChar);
             return true;
         }
 
@@ -768,10 +768,10 @@ namespace VRC.PackageManagement.Core.Types
         }
 
         /// <summary>
-        /// A removal path is accepted only if it is relative, contains no "..\\", and starts with
-        /// "Assets\\". The single exception is "Packages\\com.weldaria.vrcsdk3", allowed for old
-        /// manifests. Everything else is rejected, so ApplyPendingChanges never deletes outside
-        /// Assets.
+        /// A removal path is accepted only if it is relative, contains no "..\\", doesn't end in a
+        /// ".." step, and starts with "Assets\\". The single exception is
+        /// "Packages\\com.weldaria.vrcsdk3", allowed for old manifests. Everything else is
+        /// rejected, so ApplyPendingChanges never deletes outside Assets.
         /// </summary>
         private static bool CheckRemovalPathValidity(string path)
         {
@@ -787,7 +787,8 @@ namespace VRC.PackageManagement.Core.Types
                 return false;
             }
 
-            if (correctedPathToLegacyFolder.Contains("..\\".FixFolderSlashes()))
+            if (correctedPathToLegacyFolder.Contains("..\\".FixFolderSlashes()) ||
+                System.IO.Path.GetFileName(correctedPathToLegacyFolder.Trim()) == "..")
             {
                 return false;
             }
@@ -899,7 +900,7 @@ namespace VRC.PackageManagement.Core.Types
                     return false;
                 }
 
-                if (!AddVPMPackage(packageToImport, null, forcePackageVersions ? packageToImport.Version : null, ignoreUnityVersion))
+                if (packageToImport == null || !AddVPMPackage(packageToImport, null, forcePackageVersions ? packageToImport.Version : null, ignoreUnityVersion))
                 {
                     VRCLibLogger.LogError($"Failed to remove package {packageToImport}");
                     return false;
@@ -1245,7 +1246,7 @@ namespace VRC.PackageManagement.Core.Types
         {
             var project = new UnityProject(path);
 
-            return project.IsPreUPMProject();
+            return project.valid && project.IsPreUPMProject();
         }
 
         public bool IsPreUPMProject()

@@ -76,6 +76,7 @@ namespace VRC.PackageManagement.Core.Types.Packages {
                 version = package.Version;
                 description = package.Description;
                 displayName = package.Title;
+                unity = package.UnityVersion;
                 dependencies = package.Dependencies;
             }
         }

@@ -234,25 +234,23 @@ namespace VRC.PackageManagement.Core.Types.Packages {
         }
 
         public bool ContainsWorldDependencies() {
-            // The out argument is this manifest's own dependencies field, so after the call that
-            // field holds the result of GetAllDependencies. A false return counts as having no
-            // world dependency.
-            if (!Repos.GetAllDependencies(this, out dependencies)) {
+            // A false return counts as having no world dependency.
+            if (!Repos.GetAllDependencies(this, out var allDependencies)) {
                 return false;
             }
             // The worlds package itself also counts.
-            return Id == "com.weldaria.worlds" || dependencies.ContainsKey("com.weldaria.worlds");
+            return Id == "com.weldaria.worlds" || allDependencies.ContainsKey("com.weldaria.worlds");
         }
 
         public
             bool
             ContainsAvatarDependencies(
                 UnityProject project) {
-            if (!Repos.GetAllDependencies(this, out dependencies, installedVersions: project.GetInstalledVersions())) {
+            if (!Repos.GetAllDependencies(this, out var allDependencies, installedVersions: project.GetInstalledVersions())) {
                 return false;
             }
 
-            return Id == "com.weldaria.avatars" || dependencies.ContainsKey("com.weldaria.avatars");
+            return Id == "com.weldaria.avatars" || allDependencies.ContainsKey("com.weldaria.avatars");
         }
 
         /// <summary>

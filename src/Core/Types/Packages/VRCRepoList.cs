@@ -61,7 +61,7 @@ namespace VRC.PackageManagement.Core.Types.Packages
 
         public void Save(string path)
         {
-            System.IO.File.WriteAllText(path, JsonConvert.SerializeObject(this, Settings.JsonReadOptions));
+            System.IO.File.WriteAllText(path, JsonConvert.SerializeObject(this, Settings.JsonWriteOptions));
         }
 
         public List<IVRCPackage> GetAll()

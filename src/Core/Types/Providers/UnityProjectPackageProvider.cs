@@ -33,26 +33,24 @@ namespace VRC.PackageManagement.Core.Types.Providers
         }
 
         /// <summary>
-        /// HasPackage must stay false while the lists are rebuilt, because GetPackage checks it
-        /// before looking anything up.
+        /// The names are listed before the packages are looked up, because GetPackage checks
+        /// HasPackage first.
         /// </summary>
         private void Refresh()
         {
-            // GetManifest can return null on a read or parse failure, and the dependencies check
-            // below does not guard against that.
+            // GetManifest returns null on a read or parse failure, which leaves the lists empty.
             UnityProjectManifest manifest = GetManifest();
             _packageNames.Clear();
             _packages.Clear();
             _packagesWithVersions.Clear();
-            if (manifest.dependencies == null)
+            if (manifest?.dependencies == null)
             {
                 return;
             }
 
+            _packageNames.UnionWith(manifest.dependencies.Keys);
             foreach (KeyValuePair<string, string> kvp in manifest.dependencies)
             {
-                // The name set is empty at this point, so GetPackage returns null for every entry
-                // here and each one becomes a placeholder manifest.
                 IVRCPackage manifest2 = GetPackage(kvp.Key);
                 if (manifest2 == null)
                 {
@@ -112,7 +110,7 @@ namespace VRC.PackageManagement.Core.Types.Providers
                 return null;
 
             // Take the easy option for Git packages
-            if (GetManifest().dependencies.TryGetValue(id, out var v) && v.StartsWith("https://github.com"))
+            if (GetManifest().dependencies.TryGetValue(id, out var v) && v?.StartsWith("https://github.com") == true)
             {
                 // find first package manifest that references this package, in practice they should all reference the same
                 var packagesById = new Dictionary<string, IVRCPackageVersionList>();
@@ -131,17 +129,14 @@ namespace VRC.PackageManagement.Core.Types.Providers
                 }
             }
 
-            // Unity unpacks resolved packages into folders named after the id plus a suffix, so a
-            // prefix search finds them.
+            // Unity unpacks resolved packages into folders named "<id>@<version or hash>".
             var packageCacheLoc = Path.Combine(_projectPath, "Library", "PackageCache");
             if (!Directory.Exists(packageCacheLoc))
             {
                 return null;
             }
 
-            // The prefix match can also hit another id that starts with this one; only the first
-            // folder found is used.
-            var hashedPackageFolder = Directory.GetDirectories(packageCacheLoc, id + "*", SearchOption.TopDirectoryOnly);
+            var hashedPackageFolder = Directory.GetDirectories(packageCacheLoc, id + "@*", SearchOption.TopDirectoryOnly);
             if (hashedPackageFolder.Length == 0)
             {
                 return null;

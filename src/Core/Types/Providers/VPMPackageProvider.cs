@@ -124,14 +124,14 @@ namespace VRC.PackageManagement.Core.Types.Providers
             // With no path given, a fresh GUID file name means each such provider writes its own
             // cache file.
             _path = path ?? Path.Combine(Constants.ReposProvidersCacheDir, $"{System.Guid.NewGuid()}.json");
-            if (File.Exists(_path))
-            {
-                LoadPackagesFromDisk();
-            }
-
             if (!string.IsNullOrWhiteSpace(url))
             {
                 _remoteUrl = url;
+            }
+
+            if (File.Exists(_path))
+            {
+                LoadPackagesFromDisk();
             }
         }
 
@@ -567,6 +567,7 @@ namespace VRC.PackageManagement.Core.Types.Providers
             catch (Exception e)
             {
                 VRCLibLogger.LogError("Cannot load Repo List: " + e.Message);
+                throw;
             }
         }
 
