@@ -5,7 +5,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using SemanticVersioning;
-using VPMVersion = SemanticVersioning;
 
 namespace VRC.PackageManagement.Core.Types.Packages {
     /// <summary>
@@ -26,7 +25,7 @@ namespace VRC.PackageManagement.Core.Types.Packages {
                                      !semanticVersion.IsPreRelease || settings.showPrereleasePackages)
                             .OrderByDescending(p => SemanticVersioning.Version.TryParse(p.Version, out var semanticVersion)
                                          ? semanticVersion
-                                         : new VPMVersion.Version(0, 0, 0));
+                                         : new SemanticVersioning.Version(0, 0, 0));
             }
         }
 
