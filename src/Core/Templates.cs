@@ -18,8 +18,8 @@ namespace VRC.PackageManagement.Core
         {
             if (Directory.Exists(Constants.TemplatesUserPathOld))
             {
-                string MigrationDone_Path = Path.Combine(Constants.TemplatesUserPathOld, "YOU_CAN_DELETE_THIS_DIR.txt");
-                if (File.Exists(MigrationDone_Path))
+                string migrationDonePath = Path.Combine(Constants.TemplatesUserPathOld, "YOU_CAN_DELETE_THIS_DIR.txt");
+                if (File.Exists(migrationDonePath))
                     // User already marked the migration as completed.
                     return true;
 
@@ -29,7 +29,7 @@ namespace VRC.PackageManagement.Core
                     Utilities.DirectoryCopy(Constants.TemplatesUserPathOld, Constants.TemplatesUserPath, true);
                     // The marker is written only after the copy succeeds, so a failed copy is
                     // retried on the next call. A present marker skips the copy for good.
-                    File.WriteAllText(MigrationDone_Path, "Your templates have been moved to " + Constants.TemplatesUserPath);
+                    File.WriteAllText(migrationDonePath, "Your templates have been moved to " + Constants.TemplatesUserPath);
                     
                     return true;
                 }

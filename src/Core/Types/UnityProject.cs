@@ -1227,14 +1227,14 @@ namespace VRC.PackageManagement.Core.Types
                 return ProjectSDKType.Unknown;
             }
 
-            var dllConstraints = Directory.GetFiles(vrcPluginPath, "*.dll");
+            var dllFiles = Directory.GetFiles(vrcPluginPath, "*.dll");
 
-            if (dllConstraints.Any(dll => dll.Contains("VRCSDK3A.dll")))
+            if (dllFiles.Any(dll => dll.Contains("VRCSDK3A.dll")))
             {
                 return ProjectSDKType.LegacySDK3Avatar;
             }
 
-            if (dllConstraints.Any(dll => dll.Contains("VRCSDK2.dll")))
+            if (dllFiles.Any(dll => dll.Contains("VRCSDK2.dll")))
             {
                 return ProjectSDKType.LegacySDK2;
             }
@@ -2069,8 +2069,8 @@ namespace VRC.PackageManagement.Core.Types
                             // Move original file back into package folder and rename it so it doesn't get imported by Unity
                             if (File.Exists(tempFile))
                             {
-                                var newPackageName = $".__old_{Guid.NewGuid()}__";
-                                File.Move(tempFile, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(tempFile), newPackageName + fileName));
+                                var oldFilePrefix = $".__old_{Guid.NewGuid()}__";
+                                File.Move(tempFile, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(tempFile), oldFilePrefix + fileName));
                             }
                         }
                         catch (Exception e)

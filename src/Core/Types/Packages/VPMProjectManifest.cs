@@ -326,13 +326,13 @@ namespace VRC.PackageManagement.Core.Types.Packages {
             }
 
             // Remove failed packages that are legacy packages
-            var LegacyPackages = project.VPMProvider.GetLegacyPackages();
+            var legacyPackages = project.VPMProvider.GetLegacyPackages();
 
             // Only failures of non-legacy packages count. Failed legacy packages are instead
             // force-removed from the manifest.
-            bool resolveFailed = failedAdding.Any(p => !LegacyPackages.Contains(p));
+            bool resolveFailed = failedAdding.Any(p => !legacyPackages.Contains(p));
 
-            foreach (string package in failedAdding.Where(p => LegacyPackages.Contains(p))) {
+            foreach (string package in failedAdding.Where(p => legacyPackages.Contains(p))) {
                 project.RemoveVPMPackage(package, true);
             }
 

@@ -269,9 +269,9 @@ namespace VRC.PackageManagement.Core.Types.Packages {
                 throw new ArgumentException("Can't get change type for identical packages");
             }
 
-            var oldVersion = SemanticVersioning.Version.Parse(this.Version);
-            var newVersion = SemanticVersioning.Version.Parse(packageToOverwrite.Version);
-            if (oldVersion.CompareTo(newVersion) >= 0) {
+            var newVersion = SemanticVersioning.Version.Parse(this.Version);
+            var oldVersion = SemanticVersioning.Version.Parse(packageToOverwrite.Version);
+            if (newVersion.CompareTo(oldVersion) >= 0) {
                 return PackageChangeset.ChangeType.Upgraded;
             }
 

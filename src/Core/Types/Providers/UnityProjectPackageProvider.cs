@@ -51,21 +51,21 @@ namespace VRC.PackageManagement.Core.Types.Providers
             _packageNames.UnionWith(manifest.dependencies.Keys);
             foreach (KeyValuePair<string, string> kvp in manifest.dependencies)
             {
-                IVRCPackage manifest2 = GetPackage(kvp.Key);
-                if (manifest2 == null)
+                IVRCPackage package = GetPackage(kvp.Key);
+                if (package == null)
                 {
                     // Placeholder built from the manifest entry itself, with "X.X.X" standing in
                     // when the dependency value is null.
-                    manifest2 = new VRCPackageManifest(kvp.Key, kvp.Value ?? "X.X.X", "", "", null, null, null, null, null);
+                    package = new VRCPackageManifest(kvp.Key, kvp.Value ?? "X.X.X", "", "", null, null, null, null, null);
                 }
 
-                _packages.Add(manifest2);
+                _packages.Add(package);
                 // Dictionary.Add throws on a repeated id, but manifest keys come from a JSON
                 // object, so each id appears once.
-                _packagesWithVersions.Add(manifest2.Id, new VRCPackageVersionList(manifest2));
-                if (!_packageNames.Contains(manifest2.Id))
+                _packagesWithVersions.Add(package.Id, new VRCPackageVersionList(package));
+                if (!_packageNames.Contains(package.Id))
                 {
-                    _packageNames.Add(manifest2.Id);
+                    _packageNames.Add(package.Id);
                 }
             }
         }

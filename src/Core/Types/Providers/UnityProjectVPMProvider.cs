@@ -31,17 +31,17 @@ namespace VRC.PackageManagement.Core.Types.Providers
             _packageVersions = new Dictionary<string, IVRCPackageVersionList>();
             _legacyPackages = new List<string>();
             // EnumerateDirectories throws if the Packages folder does not exist.
-            var packagePaths = Path.Combine(_projectPath, "Packages");
-            var lockedDependencies = VPMProjectManifest.Load(_projectPath);
+            var packagesPath = Path.Combine(_projectPath, "Packages");
+            var vpmManifest = VPMProjectManifest.Load(_projectPath);
 
-            foreach (var directory in Directory.EnumerateDirectories(packagePaths))
+            foreach (var directory in Directory.EnumerateDirectories(packagesPath))
             {
                 var manifestLoc = Path.Combine(directory, "package.json");
                 if (!File.Exists(manifestLoc))
                     continue;
 
                 var manifest = VRCPackageManifest.GetManifestAtPath(manifestLoc);
-                if (manifest == null || !lockedDependencies.locked.ContainsKey(manifest.Id))
+                if (manifest == null || !vpmManifest.locked.ContainsKey(manifest.Id))
                     continue;
 
                 _packages.Add(manifest);

@@ -423,16 +423,16 @@ namespace VRC.PackageManagement.Core.Types.Providers
                 }
             }
 
-            var request2 = await _httpClient.SendAsync(request);
-            if (!request2.IsSuccessStatusCode)
+            var response = await _httpClient.SendAsync(request);
+            if (!response.IsSuccessStatusCode)
             {
                 VRCLibLogger.LogError(
-                    $"Couldn't download package: {request2.StatusCode}. Please try again and check your connection to {url}");
+                    $"Couldn't download package: {response.StatusCode}. Please try again and check your connection to {url}");
                 return null;
             }
 
             // Servers often quote the Content-Disposition file name, so the quotes are stripped.
-            string fileName = (request2.Content.Headers.ContentDisposition?.FileName?.Replace("\"", ""));
+            string fileName = (response.Content.Headers.ContentDisposition?.FileName?.Replace("\"", ""));
             if (fileName == null)
             {
                 var path = uri.LocalPath;
@@ -464,7 +464,7 @@ namespace VRC.PackageManagement.Core.Types.Providers
 
             Directory.CreateDirectory(specificPackageCachePath);
 
-            File.WriteAllBytes(newArchivePath, await request2.Content.ReadAsByteArrayAsync());
+            File.WriteAllBytes(newArchivePath, await response.Content.ReadAsByteArrayAsync());
             RepoCache cache = Repos.Cache.Load();
             cache.AddToCache(manifest.Id, manifest.Version, newArchivePath);
             cache.Save();
