@@ -182,7 +182,7 @@ namespace VRC.PackageManagement.Core
 
                     // Example: rootDir C:\src and subdir C:\src\a\b give "a\b" after the trim
                     // below.
-                    string relativePath = Path.Combine(new[] { subdir.FullName }).Replace(rootDir, "");
+                    string relativePath = subdir.FullName.Replace(rootDir, "");
                     relativePath = relativePath.TrimStart(Path.DirectorySeparatorChar);
                     
                     if (excludedPaths != null && excludedPaths.Contains(relativePath))
@@ -292,7 +292,7 @@ namespace VRC.PackageManagement.Core
             var dependencies = new List<string>();
 
             var package = new VRCPackageManifest(id, "0.0.1", "Describe this Package", id);
-            package.LocalPath = Path.Combine(packageDir.FullName);
+            package.LocalPath = packageDir.FullName;
 
             if (!string.IsNullOrWhiteSpace(packageType))
             {

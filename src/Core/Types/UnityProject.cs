@@ -1436,65 +1436,64 @@ namespace VRC.PackageManagement.Core.Types
             // Capture Unity version conflicts
             if (projectUnityVersion > 0)
             {
-                var vrcPackage = (VRCPackageManifest)iPackage;
                 if (projectUnityVersion >= 2022)
                 {
                     // An empty "unity" field is treated as 2019-only. It conflicts on a 2022+
                     // project when the package is new, or when the installed copy targets 2022.
-                    if (string.IsNullOrWhiteSpace(vrcPackage.unity)) // No unity version indicates 2019-only
+                    if (string.IsNullOrWhiteSpace(package.unity)) // No unity version indicates 2019-only
                     {
                         string? oldUnityVersion = null;
-                        if (!VPMProvider.HasPackage(vrcPackage.Id))
+                        if (!VPMProvider.HasPackage(package.Id))
                         {
                             AddUnityVersionConflict(iPackage, oldUnityVersion, null, PackageChangeset.ChangeType.Added,
                                 "No Unity version is defined");
                         }
                         else
                         {
-                            var installedPackage = (VRCPackageManifest)VPMProvider.GetPackage(vrcPackage.Id)!;
+                            var installedPackage = (VRCPackageManifest)VPMProvider.GetPackage(package.Id)!;
 
                             if (!string.IsNullOrWhiteSpace(installedPackage.unity) && installedPackage.unity.Contains("2022"))
                             {
-                                var changeType = vrcPackage.GetChangeType(installedPackage);
+                                var changeType = package.GetChangeType(installedPackage);
                                 oldUnityVersion = installedPackage.unity;
                                 AddUnityVersionConflict(iPackage, oldUnityVersion, null, changeType,
                                     "No Unity version is defined while the installed version targets 2022 projects");
                             }
                         }
                     }
-                    else if (System.Version.Parse(vrcPackage.unity).Major < projectUnityVersion && VPMProvider.HasPackage(vrcPackage.Id)) // Installed package might have 2022 support
+                    else if (System.Version.Parse(package.unity).Major < projectUnityVersion && VPMProvider.HasPackage(package.Id)) // Installed package might have 2022 support
                     {
-                        var installedPackage = (VRCPackageManifest)VPMProvider.GetPackage(vrcPackage.Id)!;
+                        var installedPackage = (VRCPackageManifest)VPMProvider.GetPackage(package.Id)!;
                         if (Utilities.TryGetMajorUnityVersion(installedPackage.unity, out var installedVersion) && installedVersion == projectUnityVersion)
                         {
-                            var changeType = vrcPackage.GetChangeType(installedPackage);
+                            var changeType = package.GetChangeType(installedPackage);
                             if (changeType == PackageChangeset.ChangeType.Downgraded)
                             {
-                                AddUnityVersionConflict(iPackage, installedPackage.unity, vrcPackage.unity, changeType,
+                                AddUnityVersionConflict(iPackage, installedPackage.unity, package.unity, changeType,
                                     "Unity version mismatch");
                             }
                         }
                     }
                 }
-                else if (!string.IsNullOrWhiteSpace(vrcPackage.unity) // package is marked 2022-only
-                         && System.Version.Parse(vrcPackage.unity).Major > projectUnityVersion)
+                else if (!string.IsNullOrWhiteSpace(package.unity) // package is marked 2022-only
+                         && System.Version.Parse(package.unity).Major > projectUnityVersion)
                 {
                     string? oldUnityVersion = null;
 
-                    if (!VPMProvider.HasPackage(vrcPackage.Id))
+                    if (!VPMProvider.HasPackage(package.Id))
                     {
-                        AddUnityVersionConflict(iPackage, oldUnityVersion, vrcPackage.unity, PackageChangeset.ChangeType.Added,
+                        AddUnityVersionConflict(iPackage, oldUnityVersion, package.unity, PackageChangeset.ChangeType.Added,
                             "Unity version mismatch");
                     }
                     else
                     {
-                        var installedPackage = (VRCPackageManifest)VPMProvider.GetPackage(vrcPackage.Id)!;
+                        var installedPackage = (VRCPackageManifest)VPMProvider.GetPackage(package.Id)!;
 
                         if (Utilities.TryGetMajorUnityVersion(installedPackage.unity, out var installedVersion) && installedVersion <= projectUnityVersion)
                         {
-                            var changeType = vrcPackage.GetChangeType(installedPackage);
+                            var changeType = package.GetChangeType(installedPackage);
                             oldUnityVersion = installedPackage.unity;
-                            AddUnityVersionConflict(iPackage, oldUnityVersion, vrcPackage.unity, changeType,
+                            AddUnityVersionConflict(iPackage, oldUnityVersion, package.unity, changeType,
                                 "Unity version mismatch");
                         }
                     }
@@ -1705,8 +1704,6 @@ namespace VRC.PackageManagement.Core.Types
                         }
                     }
                 }
-
-                vpmManifest = VPMProjectManifest.Load(Path);
 
                 // Always add the requested package itself to dependencies
                 vpmManifest = VPMProjectManifest.Load(Path);
