@@ -621,7 +621,7 @@ namespace VRC.PackageManagement.Core.Types
                         legacyFolder = foundByGuidPath;
                         pathOnDisk = System.IO.Path.Combine(Path, legacyFolder);
                     }
-                    // UdonSharp folders get moved matching their original folder structure, which means the path to the location.rs is independent of UdonSharp
+                    // UdonSharp folders get moved matching their original folder structure, which means the path to the location is independent of UdonSharp
                     // and instead relative to the asset's source package's structure.
                     else if (!string.IsNullOrWhiteSpace(legacyFolderPair.Value) && legacyFolder == "Assets\\UdonSharp".FixFolderSlashes())
                     {

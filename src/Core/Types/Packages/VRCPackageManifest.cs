@@ -242,10 +242,7 @@ namespace VRC.PackageManagement.Core.Types.Packages {
             return Id == "com.weldaria.worlds" || allDependencies.ContainsKey("com.weldaria.worlds");
         }
 
-        public
-            bool
-            ContainsAvatarDependencies(
-                UnityProject project) {
+        public bool ContainsAvatarDependencies(UnityProject project) {
             if (!Repos.GetAllDependencies(this, out var allDependencies, installedVersions: project.GetInstalledVersions())) {
                 return false;
             }
@@ -258,9 +255,7 @@ namespace VRC.PackageManagement.Core.Types.Packages {
         /// it cannot read. Returns Upgraded when this version is at least the argument's, for
         /// example 1.2.0 against 1.1.0.
         /// </summary>
-        public PackageChangeset.ChangeType
-            GetChangeType(
-                VRCPackageManifest packageToOverwrite) {
+        public PackageChangeset.ChangeType GetChangeType(VRCPackageManifest packageToOverwrite) {
             if (packageToOverwrite.Id != this.Id) {
                 throw new ArgumentException("Can't get change type for packages with different IDs");
             }

@@ -13,8 +13,7 @@ namespace VRC.PackageManagement.Core.Types.Packages {
     public class VRCPackageVersionList : IVRCPackageVersionList {
         [JsonProperty("versions")] public Dictionary<string, IVRCPackage> Versions { get; set; }
 
-        [JsonIgnore] public IOrderedEnumerable<IVRCPackage>
-            VersionsDescending {
+        [JsonIgnore] public IOrderedEnumerable<IVRCPackage> VersionsDescending {
             // Settings are reloaded on each access. Prereleases are hidden unless enabled.
             // Unparseable versions are kept and ordered as if they were 0.0.0.
             get {
@@ -29,8 +28,7 @@ namespace VRC.PackageManagement.Core.Types.Packages {
             }
         }
 
-        [JsonIgnore] public IVRCPackage
-            LatestVersion {
+        [JsonIgnore] public IVRCPackage LatestVersion {
             get {
                 var settings = Settings.Load();
                 if (settings.showPrereleasePackages) {
@@ -84,8 +82,7 @@ namespace VRC.PackageManagement.Core.Types.Packages {
         /// <summary>
         /// Shallow copy: a new dictionary that shares the same package objects.
         /// </summary>
-        public VRCPackageVersionList
-            Clone() {
+        public VRCPackageVersionList Clone() {
             var list = new Dictionary<string, IVRCPackage>();
             foreach (KeyValuePair<string, IVRCPackage> entry in Versions) {
                 list.Add(entry.Key, entry.Value);
